@@ -7,6 +7,7 @@
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 
@@ -17,7 +18,6 @@ typedef struct { intptr_t h; int id; KeyCode key; unsigned int mods; } Hotkey;
 
 static Display *d;
 static pthread_once_t once = PTHREAD_ONCE_INIT;
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Hotkey hotkeys[MAX_HOTKEYS];
 static int hotkeyCount;
 static int lastError;
@@ -30,31 +30,39 @@ static int OnError(Display *dpy, XErrorEvent *e)
     return previousHandler ? previousHandler(dpy, e) : 0;
 }
 
+/* Reads the connection only while holding the display lock, so that an error is always handled by
+ * the call that caused it. The timeout picks up events that another call has queued. */
 static void *ReadEvents(void *unused)
 {
     const unsigned int used = ShiftMask | ControlMask | Mod1Mask | Mod4Mask;
+    struct pollfd fd = { ConnectionNumber(d), POLLIN, 0 };
     XEvent ev;
     (void)unused;
     for (;;)
     {
-        XNextEvent(d, &ev);
-        if (ev.type != KeyPress) continue;
-        pthread_mutex_lock(&lock);
-        for (int i = 0; i < hotkeyCount; i++)
+        poll(&fd, 1, 100);
+        XLockDisplay(d);
+        while (XPending(d))
         {
-            if (hotkeys[i].key != ev.xkey.keycode || hotkeys[i].mods != (ev.xkey.state & used)) continue;
-            XEvent msg = { 0 };
-            msg.xclient.type = ClientMessage;
-            msg.xclient.window = (Window)hotkeys[i].h;
-            msg.xclient.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
-            msg.xclient.format = 32;
-            msg.xclient.data.l[0] = hotkeys[i].h;
-            msg.xclient.data.l[1] = WM_HOTKEY;
-            msg.xclient.data.l[2] = hotkeys[i].id;
-            XSendEvent(d, msg.xclient.window, False, NoEventMask, &msg);
-            XFlush(d);
+            XNextEvent(d, &ev);
+            if (ev.type != KeyPress) continue;
+            for (int i = 0; i < hotkeyCount; i++)
+            {
+                Hotkey *k = &hotkeys[i];
+                if (k->key != ev.xkey.keycode || k->mods != (ev.xkey.state & used)) continue;
+                XEvent msg = { 0 };
+                msg.xclient.type = ClientMessage;
+                msg.xclient.window = (Window)k->h;
+                msg.xclient.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
+                msg.xclient.format = 32;
+                msg.xclient.data.l[0] = k->h;
+                msg.xclient.data.l[1] = WM_HOTKEY;
+                msg.xclient.data.l[2] = k->id;
+                XSendEvent(d, msg.xclient.window, False, NoEventMask, &msg);
+                XFlush(d);
+            }
         }
-        pthread_mutex_unlock(&lock);
+        XUnlockDisplay(d);
     }
     return NULL;
 }
@@ -161,7 +169,7 @@ int RegisterHotKey(intptr_t h, int id, unsigned int mods, unsigned int vk)
     if (!Connection() || vk < 0x70 || vk > 0x87 || hotkeyCount == MAX_HOTKEYS) return 0;
     key = XKeysymToKeycode(d, XK_F1 + (vk - 0x70));
     if (!key) return 0;
-    pthread_mutex_lock(&lock);
+    XLockDisplay(d);
     lastError = 0;
     XGrabKey(d, key, mask, DefaultRootWindow(d), False, GrabModeAsync, GrabModeAsync);
     XSync(d, False);
@@ -169,7 +177,7 @@ int RegisterHotKey(intptr_t h, int id, unsigned int mods, unsigned int vk)
      * hotkey that is already registered. */
     ok = lastError == 0;
     if (ok) hotkeys[hotkeyCount++] = (Hotkey){ h, id, key, mask };
-    pthread_mutex_unlock(&lock);
+    XUnlockDisplay(d);
     return ok;
 }
 
@@ -177,7 +185,7 @@ int UnregisterHotKey(intptr_t h, int id)
 {
     int found = 0;
     if (!Connection()) return 0;
-    pthread_mutex_lock(&lock);
+    XLockDisplay(d);
     for (int i = 0; i < hotkeyCount; i++)
     {
         if (hotkeys[i].h != h || hotkeys[i].id != id) continue;
@@ -187,6 +195,6 @@ int UnregisterHotKey(intptr_t h, int id)
         found = 1;
         break;
     }
-    pthread_mutex_unlock(&lock);
+    XUnlockDisplay(d);
     return found;
 }
