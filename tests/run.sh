@@ -15,7 +15,7 @@ log=$tmp/mono.log
 n=90; while [ -e /tmp/.X$n-lock ] || [ -e /tmp/.X11-unix/X$n ]; do n=$((n + 1)); done
 export DISPLAY=:$n
 Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
-trap 'kill $app $tray "${others[@]}" $xvfb 2>/dev/null; rm -rf "$tmp"' EXIT
+trap 'kill $app $tray ${holder:-} "${others[@]}" $xvfb 2>/dev/null; rm -rf "$tmp"' EXIT
 
 # Runs a command until it succeeds, for up to 20 seconds.
 waitfor() { for _ in $(seq 200); do "$@" >/dev/null 2>&1 && return 0; sleep 0.1; done; return 1; }
@@ -41,17 +41,16 @@ run() {
 }
 # Ends the program, its trayer and the windows that the case opened.
 stop() { kill "$app" "$tray" "${others[@]}" 2>/dev/null; wait "$app" "$tray" 2>/dev/null; others=(); }
-# Puts window $1 in front and presses F1 once the program has had time to look at it.
-press_f1() { xdotool windowfocus --sync "$1"; sleep 1; xdotool key F1; }
-# Opens an xterm of class $1 titled $2 and presses F1 in it.
-f1_in() {
+# Puts window $1 in front and gives the program time to look at it.
+focus() { xdotool windowfocus --sync "$1"; sleep 1; }
+# Opens an xterm of class $1 titled $2 in front.
+front() {
     LC_ALL=C.UTF-8 xterm -class "$1" -T "$2" & others+=($!)
-    waitfor xdotool search --onlyvisible --pid $!
-    press_f1 "$(xdotool search --onlyvisible --pid $! | head -1)"
+    waitfor xdotool search --onlyvisible --pid $! && focus "$(xdotool search --onlyvisible --pid $! | head -1)"
 }
 # The icon is docked once trayer holds a window for it.
 docked() { [ -n "$panel" ] && xwininfo -tree -id "$panel" | grep -q '1 child:'; }
-# trayer docks the icon at the top left; its menu opens down from the pointer.
+# trayer docks the icon at the top left; its menu of three items opens down from the pointer.
 menu() {
     sleep 1; xdotool mousemove 13 13 click 3; sleep 1
     local height; height=$(xwininfo -root -children | sed -n 's/.* [0-9]*x\([0-9]*\)+13+13 .*/\1/p' | head -1)
@@ -80,17 +79,29 @@ check "the program stays resident after 확인" eval 'sleep 1; ! exited'
 
 # F1 opens the hint only with Programs and Features in front, and is left alone elsewhere.
 for title in '프로그램 및 기능' 'Programs and Features' 'X - 프로그램 및 기능'; do
-    f1_in CabinetWClass "$title"
+    front CabinetWClass "$title"; xdotool key F1
     check "F1 in CabinetWClass '$title' opens the hint" waitfor win "$hint"
     click '확인'
 done
-f1_in XTerm '프로그램 및 기능'
+front XTerm '프로그램 및 기능'; xdotool key F1
 check "F1 in another class with that title opens no hint" absent "$hint"
-f1_in CabinetWClass 'Documents'
+front CabinetWClass 'Documents'; xdotool key F1
 check "F1 in CabinetWClass with another title opens no hint" absent "$hint"
 xev -name Other >"$tmp/xev" & others+=($!)
-waitfor win Other && press_f1 "$(win Other)"
+waitfor win Other && focus "$(win Other)" && xdotool key F1
 check "F1 in another window reaches that window, with no hint" eval 'absent "$hint" && grep -q F1 "$tmp/xev"'
+stop
+
+# While another client holds F1 the program's RegisterHotKey fails; it keeps trying and takes F1
+# once that client has let go.
+newdir; run --startup; waitfor docked
+printf '"true"\n  F1\n' >"$tmp/keys"
+stdbuf -oL xbindkeys -n -v -f "$tmp/keys" >"$tmp/holder" 2>&1 & holder=$!
+waitfor grep -q 'starting loop' "$tmp/holder"
+front CabinetWClass '프로그램 및 기능'; xdotool key F1
+check "F1 held by another client opens no hint" absent "$hint"
+kill "$holder"; wait "$holder"; sleep 1; xdotool key F1
+check "the program takes F1 once the other client has let go" waitfor win "$hint"
 stop
 
 # The tray menu: 사용법 보기, 잠시 끄기 (keeps the shortcut), 완전히 끄기 (deletes it).
@@ -114,7 +125,7 @@ check "제어판 열기 closes the guide and opens a CabinetWClass window" eval 
     'waitfor xdotool search --onlyvisible --class CabinetWClass && absent "설치가"'
 appwiz=$(xdotool search --onlyvisible --class CabinetWClass | head -1)
 others+=($(xdotool getwindowpid "$appwiz"))
-press_f1 "$appwiz"
+focus "$appwiz"; xdotool key F1
 check "F1 in the opened window opens the hint" waitfor win "$hint"
 stop
 
