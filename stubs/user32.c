@@ -22,6 +22,7 @@ static Hotkey hotkeys[MAX_HOTKEYS];
 static int hotkeyCount;
 static int lastError;
 static XErrorHandler previousHandler;
+static Atom postMessageAtom, netWmName;
 
 /* Errors on this library's own connection are recorded; the program's own are passed on. */
 static int OnError(Display *dpy, XErrorEvent *e)
@@ -53,7 +54,7 @@ static void *ReadEvents(void *unused)
                 XEvent msg = { 0 };
                 msg.xclient.type = ClientMessage;
                 msg.xclient.window = (Window)k->h;
-                msg.xclient.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
+                msg.xclient.message_type = postMessageAtom;
                 msg.xclient.format = 32;
                 msg.xclient.data.l[0] = k->h;
                 msg.xclient.data.l[1] = WM_HOTKEY;
@@ -73,6 +74,8 @@ static void Init(void)
     XInitThreads();
     d = XOpenDisplay(NULL);
     if (!d) return;
+    postMessageAtom = XInternAtom(d, "_SWF_PostMessageAtom", False);
+    netWmName = XInternAtom(d, "_NET_WM_NAME", False);
     previousHandler = XSetErrorHandler(OnError);
     pthread_create(&reader, NULL, ReadEvents, NULL);
 }
@@ -154,7 +157,7 @@ int GetClassName(intptr_t h, uint16_t *buf, int n)
 
 int GetWindowText(intptr_t h, uint16_t *buf, int n)
 {
-    int len = Connection() ? ReadText(h, XInternAtom(d, "_NET_WM_NAME", False), 0, buf, n) : -1;
+    int len = Connection() ? ReadText(h, netWmName, 0, buf, n) : -1;
     if (len < 0) len = ReadText(h, XA_WM_NAME, 0, buf, n);
     return len < 0 ? 0 : len;
 }
