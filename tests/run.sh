@@ -14,11 +14,16 @@ log=$tmp/mono.log
 
 n=90; while [ -e /tmp/.X$n-lock ] || [ -e /tmp/.X11-unix/X$n ]; do n=$((n + 1)); done
 export DISPLAY=:$n
-Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
+# -noreset: between cases no client is left, and a resetting server refuses the next one.
+Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp -noreset >/dev/null 2>&1 & xvfb=$!
 trap 'kill $app $tray ${holder:-} "${others[@]}" $xvfb 2>/dev/null; rm -rf "$tmp"' EXIT
 
-# Runs a command until it succeeds, for up to 20 seconds.
-waitfor() { for _ in $(seq 200); do "$@" >/dev/null 2>&1 && return 0; sleep 0.1; done; return 1; }
+# Runs a command until it succeeds, for up to 20 seconds, and prints what it printed then.
+waitfor() {
+    local out
+    for _ in $(seq 200); do out=$("$@" 2>/dev/null) && { [ -z "$out" ] || echo "$out"; return 0; }; sleep 0.1; done
+    return 1
+}
 # Mono writes a window's WM_NAME as its UTF-8 text taken for Latin-1, which xdotool matches, so
 # the pattern is encoded the same way.
 win() { xdotool search --onlyvisible --name "^$(printf '%s' "$1" | iconv -f latin1 -t utf-8)"; }
@@ -35,8 +40,7 @@ newdir() { cd "$(mktemp -d -p "$tmp")"; }
 # icon vanishes, so each run has its own.
 run() {
     trayer --edge top --align left >/dev/null 2>&1 & tray=$!
-    waitfor xdotool search --all --pid $tray --name '^panel$'
-    panel=$(xdotool search --all --pid $tray --name '^panel$')
+    panel=$(waitfor xdotool search --all --pid $tray --name '^panel$')
     mono "$exe" "$@" >>"$log" 2>&1 & app=$!
 }
 # Ends the program, its trayer and the windows that the case opened.
@@ -46,7 +50,7 @@ focus() { xdotool windowfocus --sync "$1"; sleep 1; }
 # Opens an xterm of class $1 titled $2 in front.
 front() {
     LC_ALL=C.UTF-8 xterm -class "$1" -T "$2" & others+=($!)
-    waitfor xdotool search --onlyvisible --pid $! && focus "$(xdotool search --onlyvisible --pid $! | head -1)"
+    focus "$(waitfor xdotool search --onlyvisible --pid $! | head -1)"
 }
 # The icon is docked once trayer holds a window for it.
 docked() { [ -n "$panel" ] && xwininfo -tree -id "$panel" | grep -q '1 child:'; }
@@ -57,7 +61,7 @@ menu() {
     xdotool mousemove 53 $((13 + 2 + (${height:-0} - 4) * (2 * $1 + 1) / 6)) click 1
 }
 
-waitfor xdotool getmouselocation || { echo "Xvfb did not start"; echo "0 passed, 1 failed"; exit 1; }
+waitfor xdotool getmouselocation >/dev/null || { echo "Xvfb did not start"; echo "0 passed, 1 failed"; exit 1; }
 
 # The guide at a manual start: the install guide the first time, the usage guide after.
 newdir; run
@@ -88,7 +92,7 @@ check "F1 in another class with that title opens no hint" absent "$hint"
 front CabinetWClass 'Documents'; xdotool key F1
 check "F1 in CabinetWClass with another title opens no hint" absent "$hint"
 xev -name Other >"$tmp/xev" & others+=($!)
-waitfor win Other && focus "$(win Other)" && xdotool key F1
+other=$(waitfor win Other) && focus "$other" && xdotool key F1
 check "F1 in another window reaches that window, with no hint" eval 'absent "$hint" && grep -q F1 "$tmp/xev"'
 stop
 
@@ -120,10 +124,9 @@ stop
 
 # 제어판 열기 opens Programs and Features through control.exe, where F1 then works.
 newdir; run
-waitfor win '제어판 열기' && click '제어판 열기'
-check "제어판 열기 closes the guide and opens a CabinetWClass window" eval \
-    'waitfor xdotool search --onlyvisible --class CabinetWClass && absent "설치가"'
-appwiz=$(xdotool search --onlyvisible --class CabinetWClass | head -1)
+waitfor win '제어판 열기' >/dev/null && click '제어판 열기'
+appwiz=$(waitfor xdotool search --onlyvisible --class CabinetWClass | head -1)
+check "제어판 열기 closes the guide and opens a CabinetWClass window" eval '[ -n "$appwiz" ] && absent "설치가"'
 others+=($(xdotool getwindowpid "$appwiz"))
 focus "$appwiz"; xdotool key F1
 check "F1 in the opened window opens the hint" waitfor win "$hint"
