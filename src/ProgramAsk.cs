@@ -144,11 +144,13 @@ static class ProgramAsk
         poll.Tick += delegate { SyncHotkey(); };
         poll.Start();
 
+        // The hotkey is released while ui.Handle still exists: the form is disposed by the time
+        // the message loop has ended.
+        ui.FormClosed += delegate { if (hotkeyOn) UnregisterHotKey(ui.Handle, HotkeyId); };
+
         Application.Run(ui);
 
         poll.Stop();
-        // The hotkey is released while ui.Handle still exists, after the message loop has ended.
-        if (hotkeyOn) UnregisterHotKey(ui.Handle, HotkeyId);
         tray.Visible = false;
     }
 
