@@ -334,5 +334,10 @@ static class ProgramAsk
         // The dialog is modal and TopMost, so the message stays in front of the Explorer window
         // until it is closed.
         f.ShowDialog();
+        // Closing a modal form doesn't dispose it, and the form doesn't dispose the font and icon
+        // it was given.
+        f.Font.Dispose();
+        f.Icon.Dispose();
+        f.Dispose();
     }
 }
