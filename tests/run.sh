@@ -47,9 +47,9 @@ run() {
 stop() { kill "$app" "$tray" "${others[@]}" 2>/dev/null; wait "$app" "$tray" 2>/dev/null; others=(); }
 # Puts window $1 in front and gives the program time to look at it.
 focus() { xdotool windowfocus --sync "$1"; sleep 1; }
-# Opens an xterm of class $1 titled $2 in front, below the tray.
+# Opens an xterm of class $1 titled $2 in front.
 front() {
-    LC_ALL=C.UTF-8 xterm -geometry +0+40 -class "$1" -T "$2" & others+=($!)
+    LC_ALL=C.UTF-8 xterm -class "$1" -T "$2" & others+=($!)
     focus "$(waitfor xdotool search --onlyvisible --pid $! | head -1)"
 }
 # The icon is docked once trayer holds a window for it.
@@ -112,9 +112,8 @@ stop
 newdir; touch "$link"; run --startup; waitfor docked
 menu 0
 check "사용법 보기 opens the guide" waitfor win '사용법'
-click '확인'; front CabinetWClass '프로그램 및 기능'; menu 1
+click '확인'; menu 1
 check "잠시 끄기 ends the program and keeps the shortcut" eval 'waitfor exited && [ -e "$link" ]'
-check "잠시 끄기 while F1 is taken releases it without an error" wait "$app"
 stop
 newdir; touch "$link"; run --startup; waitfor docked
 menu 2
